@@ -32,11 +32,13 @@ namespace TaleWorlds.Library
 
 namespace TaleWorlds.Engine
 {
+    using TaleWorlds.Library;
+
     public class Light
     {
         public float Radius { get; private set; }
         public float Intensity { get; set; }
-        public TaleWorlds.Library.Vec3 LightColor { get; set; }
+        public Vec3 LightColor { get; set; }
 
         public static Light CreatePointLight(float radius)
         {
@@ -106,6 +108,8 @@ namespace TaleWorlds.Core
 
 namespace TaleWorlds.ObjectSystem
 {
+    using TaleWorlds.Core;
+
     public class MBObjectManager
     {
         public static MBObjectManager Instance { get; } = new MBObjectManager();
@@ -122,12 +126,12 @@ namespace TaleWorlds.ObjectSystem
             foreach (XmlElement item in document.SelectNodes("/Items/Item"))
             {
                 XmlElement weapon = (XmlElement)item.SelectSingleNode("ItemComponent/Weapon");
-                objects[item.GetAttribute("id")] = new TaleWorlds.Core.ItemObject
+                objects[item.GetAttribute("id")] = new ItemObject
                 {
                     StringId = item.GetAttribute("id"),
-                    PrimaryWeapon = new TaleWorlds.Core.WeaponComponentData
+                    PrimaryWeapon = new WeaponComponentData
                     {
-                        WeaponClass = (TaleWorlds.Core.WeaponClass)Enum.Parse(typeof(TaleWorlds.Core.WeaponClass), weapon.GetAttribute("weapon_class"))
+                        WeaponClass = (WeaponClass)Enum.Parse(typeof(WeaponClass), weapon.GetAttribute("weapon_class"))
                     }
                 };
             }
