@@ -12,7 +12,7 @@ using TaleWorlds.ObjectSystem;
 
 namespace Raise_your_Torch
 {
-    public class AA : MissionLogic
+    public class BattleTorchLogic : MissionLogic
     {
         public override void OnAgentBuild(Agent agent, Banner banner)
         {
@@ -167,10 +167,10 @@ namespace Raise_your_Torch
     }
 
     /// <summary>
-    /// Used for siege battles. It counts soldiers the same way as AA but always hands out the
+    /// Used for siege battles. It counts soldiers the same way as BattleTorchLogic but always hands out the
     /// single torch model.
     /// </summary>
-    public class AB : MissionLogic
+    public class SiegeTorchLogic : MissionLogic
     {
         public override void OnAgentBuild(Agent agent, Banner banner)
         {
@@ -314,15 +314,15 @@ namespace Raise_your_Torch
             {
                 if (Mission.Current.IsFieldBattle)
                 {
-                    mission.AddMissionBehaviour(new AA());
+                    mission.AddMissionBehaviour(new BattleTorchLogic());
                 }
                 else if(Mission.Current.MissionLogics.OfType<SiegeMissionController>().Any())
                 {
-                   mission.AddMissionBehaviour(new AB());
+                   mission.AddMissionBehaviour(new SiegeTorchLogic());
                 }
                 else if(Mission.Current.MissionLogics.OfType<CustomBattleAgentLogic>().Any())
                 {
-                    mission.AddMissionBehaviour(new AA());
+                    mission.AddMissionBehaviour(new BattleTorchLogic());
                 }         
             }
         }

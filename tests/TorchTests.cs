@@ -57,11 +57,11 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("field", 20f, false, "AA")]
+        [InlineData("field", 20f, false, "BattleTorchLogic")]
         [InlineData("field", 4f, false, "")]
-        [InlineData("field", 22f, true, "SiegeMissionController AA")]
-        [InlineData("siege", 2f, false, "SiegeMissionController AB")]
-        [InlineData("custom", 23f, false, "CustomBattleAgentLogic AA")]
+        [InlineData("field", 22f, true, "SiegeMissionController BattleTorchLogic")]
+        [InlineData("siege", 2f, false, "SiegeMissionController SiegeTorchLogic")]
+        [InlineData("custom", 23f, false, "CustomBattleAgentLogic BattleTorchLogic")]
         [InlineData("other", 22f, false, "")]
         [InlineData("noncombat", 22f, false, "")]
         public void MissionSetUpAddsTorchLogicToNightBattlesOnly(string kind, float hour, bool siegeController, string expected)
