@@ -144,16 +144,16 @@ namespace Raise_your_Torch
             // first.
             if (formation == 2 || formation == 3)
                 {
-                    MissionWeapon mission = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>("mod_torch_2"), null, banner);
+                    MissionWeapon torch = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>("mod_torch_2"), null, banner);
                     // The torch always goes into slot 4 and replaces whatever that slot held. The
                     // light below is attached to the entity in that same slot, so the two must
                     // stay in step.
-                    agent.EquipWeaponWithNewEntity((EquipmentIndex)4, ref mission);                
+                    agent.EquipWeaponWithNewEntity((EquipmentIndex)4, ref torch);                
                 }
                 else
                 {
-                    MissionWeapon mission = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>("mod_torch_1"), null, banner);
-                    agent.EquipWeaponWithNewEntity((EquipmentIndex)4, ref mission);                
+                    MissionWeapon torch = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>("mod_torch_1"), null, banner);
+                    agent.EquipWeaponWithNewEntity((EquipmentIndex)4, ref torch);                
                 }
 
 
@@ -278,8 +278,8 @@ namespace Raise_your_Torch
 
         public void gettorch(Agent agent, Banner banner)
         {
-            MissionWeapon mission = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>("mod_torch_1"), null, banner);
-            agent.EquipWeaponWithNewEntity((EquipmentIndex)4, ref mission);                
+            MissionWeapon torch = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>("mod_torch_1"), null, banner);
+            agent.EquipWeaponWithNewEntity((EquipmentIndex)4, ref torch);                
 
             Light light = Light.CreatePointLight(5f);        
             light.Intensity = 30;
