@@ -148,12 +148,12 @@ namespace Raise_your_Torch
                     // The torch always goes into slot 4 and replaces whatever that slot held. The
                     // light below is attached to the entity in that same slot, so the two must
                     // stay in step.
-                    agent.EquipWeaponWithNewEntity((EquipmentIndex)4, ref torch);                
+                    agent.EquipWeaponWithNewEntity(EquipmentIndex.Weapon4, ref torch);                
                 }
                 else
                 {
                     MissionWeapon torch = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>("mod_torch_1"), null, banner);
-                    agent.EquipWeaponWithNewEntity((EquipmentIndex)4, ref torch);                
+                    agent.EquipWeaponWithNewEntity(EquipmentIndex.Weapon4, ref torch);                
                 }
 
 
@@ -162,7 +162,7 @@ namespace Raise_your_Torch
                 Light light = Light.CreatePointLight(5f);        
                 light.Intensity = 30;
                 light.LightColor = new Vec3(1f, 0.580f, 0.216f, -1f);
-                agent.GetWeaponEntityFromEquipmentSlot((EquipmentIndex)4).AddLight(light);
+                agent.GetWeaponEntityFromEquipmentSlot(EquipmentIndex.Weapon4).AddLight(light);
         }
     }
 
@@ -279,12 +279,12 @@ namespace Raise_your_Torch
         public void gettorch(Agent agent, Banner banner)
         {
             MissionWeapon torch = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>("mod_torch_1"), null, banner);
-            agent.EquipWeaponWithNewEntity((EquipmentIndex)4, ref torch);                
+            agent.EquipWeaponWithNewEntity(EquipmentIndex.Weapon4, ref torch);                
 
             Light light = Light.CreatePointLight(5f);        
             light.Intensity = 30;
             light.LightColor = new Vec3(1f, 0.580f, 0.216f, -1f);
-            agent.GetWeaponEntityFromEquipmentSlot((EquipmentIndex)4).AddLight(light);           
+            agent.GetWeaponEntityFromEquipmentSlot(EquipmentIndex.Weapon4).AddLight(light);           
         }
     }
 
